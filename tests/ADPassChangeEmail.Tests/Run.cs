@@ -1,0 +1,35 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace ADPassChangeEmail.Tests
+{
+    /// <summary>
+    /// Runs the built program as a user does: a child process with standard input closed, in a
+    /// folder of the test's own.
+    /// </summary>
+    static class Run
+    {
+        public const string Log = @"C:\temp\PasswordChangelogfile.txt";
+
+        public static string NewFolder()
+        {
+            return Directory.CreateTempSubdirectory("adpass-").FullName;
+        }
+
+        public static string Program(string folder, params string[] args)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ADPassChangeEmail.dll"));
+            foreach (string arg in args)
+                start.ArgumentList.Add(arg);
+            using (Process process = Process.Start(start))
+            {
+                process.StandardInput.Close();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
+    }
+}
