@@ -38,7 +38,10 @@ namespace ADPassChangeEmail
         {
             // Arguments in order: user name, DNS domain, admin user, encrypted admin password,
             // sender address, encrypted sender password, fallback recipient address.
-            if (args.Length < 7)
+            // One argument is the key of an App.config setting whose value is encrypted in place.
+            if (args.Length == 1)
+                EncryptAppSetting(args[0]);
+            else if (args.Length < 7)
                 Console.WriteLine("Please enter username");
             else
             {

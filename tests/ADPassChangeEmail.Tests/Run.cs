@@ -17,6 +17,17 @@ namespace ADPassChangeEmail.Tests
             return Directory.CreateTempSubdirectory("adpass-").FullName;
         }
 
+        /// <summary>
+        /// Writes ~/App.config with the given appSettings entries and returns its path.
+        /// </summary>
+        public static string WriteConfig(string folder, string settings)
+        {
+            string config = Path.Combine(folder, "~", "App.config");
+            Directory.CreateDirectory(Path.GetDirectoryName(config));
+            File.WriteAllText(config, "<configuration><appSettings>" + settings + "</appSettings></configuration>");
+            return config;
+        }
+
         public static string Program(string folder, params string[] args)
         {
             ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true };
