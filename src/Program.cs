@@ -211,7 +211,7 @@ namespace ADPassChangeEmail
                     mm.Body = body;
                     mm.IsBodyHtml = true;
                     SmtpClient smtp = new SmtpClient();
-                    smtp.Host = "smtp.gmail.com";
+                    smtp.Host = Environment.GetEnvironmentVariable("SMTP_HOST") ?? "smtp.gmail.com";
                     smtp.EnableSsl = true;
                     // The sender password is decrypted only at the point of use. It is held in
                     // memory only for this credential.

@@ -18,7 +18,8 @@ namespace System.DirectoryServices
 
         /// <summary>
         /// Binds with the search root's credentials, then returns the first entry that matches the
-        /// filter, or null. Filters are (&amp;(a=v)(b=w)...) or (a=v), of equality terms.
+        /// filter, or null. Filters are (&amp;(a=v)(b=w)...) or (a=v), of equality terms, or (a=*)
+        /// for presence.
         /// </summary>
         public SearchResult FindOne()
         {
@@ -30,8 +31,10 @@ namespace System.DirectoryServices
             {
                 bool all = true;
                 foreach (Match term in terms)
-                    all = all && Matches(entry, term.Groups[1].Value, Regex.Replace(term.Groups[2].Value, @"\\([0-9a-fA-F]{2})",
-                        m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString()));
+                    // An unescaped * asks only that the attribute is present.
+                    all = all && (term.Groups[2].Value == "*" ? entry.ContainsKey(term.Groups[1].Value)
+                        : Matches(entry, term.Groups[1].Value, Regex.Replace(term.Groups[2].Value, @"\\([0-9a-fA-F]{2})",
+                            m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString())));
                 if (all)
                     return new SearchResult(SearchRoot, entry["dn"]);
             }
