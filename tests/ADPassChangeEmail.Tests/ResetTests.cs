@@ -73,11 +73,7 @@ namespace ADPassChangeEmail.Tests
             Run.Program(folder, "SenderPassword");
             Func<string, string> encrypted = key => XDocument.Load(config).Descendants("add").Single(e => (string)e.Attribute("key") == key).Attribute("value").Value;
 
-            ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SmtpStandIn.dll"));
-            start.ArgumentList.Add("helpdesk@example.org");
-            start.ArgumentList.Add("MailPass1");
-            using (Process mailServer = Process.Start(start))
+            using (Process mailServer = Run.Start(folder, "SmtpStandIn.dll", "helpdesk@example.org", "MailPass1"))
             {
                 try
                 {

@@ -28,15 +28,24 @@ namespace ADPassChangeEmail.Tests
             return config;
         }
 
-        public static string Program(string folder, params string[] args)
+        /// <summary>
+        /// Starts a built program of the test's output folder in folder, with standard input closed.
+        /// </summary>
+        public static Process Start(string folder, string dll, params string[] args)
         {
             ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ADPassChangeEmail.dll"));
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
             foreach (string arg in args)
                 start.ArgumentList.Add(arg);
-            using (Process process = Process.Start(start))
+            Process process = Process.Start(start);
+            process.StandardInput.Close();
+            return process;
+        }
+
+        public static string Program(string folder, params string[] args)
+        {
+            using (Process process = Start(folder, "ADPassChangeEmail.dll", args))
             {
-                process.StandardInput.Close();
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 return output;
