@@ -99,14 +99,14 @@ namespace System.DirectoryServices
             Dictionary<string, string> entry = null;
             foreach (string line in System.IO.File.ReadAllLines(file))
             {
+                string[] pair = Pair(line);
                 if (line.Trim() == "")
                     entry = null;
-                else if (!line.StartsWith("#") && line.Contains(':'))
+                else if (pair != null)
                 {
                     if (entry == null)
                         entries.Add(entry = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase));
-                    string[] pair = line.Split(':', 2);
-                    entry[pair[0].Trim()] = pair[1].Trim();
+                    entry[pair[0]] = pair[1];
                 }
             }
             return entries;
@@ -132,17 +132,26 @@ namespace System.DirectoryServices
                     }
                     inEntry = false;
                 }
-                else if (!lines[i].StartsWith("#") && lines[i].Contains(':'))
+                else if (Pair(lines[i]) is string[] pair)
                 {
-                    string[] pair = lines[i].Split(':', 2);
-                    string name = pair[0].Trim();
-                    if (name.Equals("dn", StringComparison.OrdinalIgnoreCase))
-                        inEntry = string.Equals(pair[1].Trim(), dn, StringComparison.OrdinalIgnoreCase);
-                    else if (inEntry && rest.Remove(name, out string value))
-                        lines[i] = name + ": " + value;
+                    if (pair[0].Equals("dn", StringComparison.OrdinalIgnoreCase))
+                        inEntry = string.Equals(pair[1], dn, StringComparison.OrdinalIgnoreCase);
+                    else if (inEntry && rest.Remove(pair[0], out string value))
+                        lines[i] = pair[0] + ": " + value;
                 }
             }
             System.IO.File.WriteAllLines(file, lines);
+        }
+
+        /// <summary>
+        /// The trimmed name and value of a "name: value" line, or null for a comment or other line.
+        /// </summary>
+        static string[] Pair(string line)
+        {
+            if (line.StartsWith("#") || !line.Contains(':'))
+                return null;
+            string[] pair = line.Split(':', 2);
+            return new[] { pair[0].Trim(), pair[1].Trim() };
         }
     }
 }
