@@ -21,7 +21,7 @@ namespace ADPassChangeEmail
         private static String alphaLow = "abcdefghijklmnopqrstuvwxyz";
         private static String numerics = "1234567890";
         private static String special = "@";
-        public static string userDn = null;
+        public static string userName = null;
         public static string adDomain = null;
         public static string adminUser = null;
         public static string adminPassword = null;
@@ -45,7 +45,7 @@ namespace ADPassChangeEmail
                 Console.WriteLine("Please enter username");
             else
             {
-                userDn = args[0];
+                userName = args[0];
                 adDomain = args[1];
                 adminUser = args[2];
                 adminPassword = args[3];
@@ -146,7 +146,7 @@ namespace ADPassChangeEmail
                 // Ten characters is the largest length at which every position can hold a
                 // guaranteed class character.
                 var passwords = pass.GenerateRandomStrongPassword(10);
-                DirectoryEntry uEntry = GetDirectoryEntryByUserName(userDn);
+                DirectoryEntry uEntry = GetDirectoryEntryByUserName(userName);
                 // The value passed is trimmed, and the same trimmed value is stored in userPass,
                 // so the mailed password matches the one set.
                 uEntry.Invoke("SetPassword", new object[] { passwords.Trim() });
@@ -204,7 +204,7 @@ namespace ADPassChangeEmail
                 using (MailMessage mm = new MailMessage(SenderEmail, Email))
                 {
                     string body = "<font>Dear " + DisplayName + ",<br><br></font>";
-                    body = body + "<font> Your password for user <b>" + userDn + "</b> has been reset successfully!.Your Password is <b>" + userPass + "</b><br><br></font>";
+                    body = body + "<font> Your password for user <b>" + userName + "</b> has been reset successfully!.Your Password is <b>" + userPass + "</b><br><br></font>";
                     body += "<font><b>Thanks <br> IT Support.</font></b><br><br>";
                     body += "<font><b>This is auto generated mail, please don't respond back to this Email.</font></b><br>";
                     mm.Subject = "AD Password has been Reset";
