@@ -145,11 +145,11 @@ namespace ADPassChangeEmail
                 Program pass = new Program();
                 // Ten characters is the largest length at which every position can hold a
                 // guaranteed class character.
-                var passwords = pass.GenerateRandomStrongPassword(10);
+                var password = pass.GenerateRandomStrongPassword(10);
                 DirectoryEntry uEntry = GetDirectoryEntryByUserName(userName);
                 // The value passed is trimmed, and the same trimmed value is stored in userPass,
                 // so the mailed password matches the one set.
-                uEntry.Invoke("SetPassword", new object[] { passwords.Trim() });
+                uEntry.Invoke("SetPassword", new object[] { password.Trim() });
                 uEntry.Properties["LockOutTime"].Value = 0;
                 // The directory's mail attribute, when set, replaces the address given as args[6].
                 // The argument is only used when the account has no mail.
@@ -165,7 +165,7 @@ namespace ADPassChangeEmail
                 Console.WriteLine("Password Changed");
                 uEntry.Close();
                 // Kept in a static field because SendEmail reads it to build the message body.
-                userPass = passwords.Trim();
+                userPass = password.Trim();
 
                 // The file is opened in append mode, so every run adds to the existing log. The
                 // folder must already exist.
