@@ -147,6 +147,8 @@ namespace ADPassChangeEmail
                 // guaranteed class character.
                 var password = pass.GenerateRandomStrongPassword(10);
                 DirectoryEntry uEntry = GetDirectoryEntryByUserName(userName);
+                if (uEntry == null)
+                    throw new Exception("User " + userName + " not found.");
                 // The value passed is trimmed, and the same trimmed value is stored in userPass,
                 // so the mailed password matches the one set.
                 uEntry.Invoke("SetPassword", new object[] { password.Trim() });
@@ -200,7 +202,8 @@ namespace ADPassChangeEmail
             string path = @"C:\temp\PasswordChangelogfile.txt";
             try
             {
-                // Disposing the message releases its resources once sending finishes or throws.
+                // Disposing the message and the client releases their resources, and closes the
+                // connection, once sending finishes or throws.
                 using (MailMessage mm = new MailMessage(SenderEmail, Email))
                 {
                     string body = "<font>Dear " + DisplayName + ",<br><br></font>";
@@ -210,7 +213,7 @@ namespace ADPassChangeEmail
                     mm.Subject = "AD Password has been Reset";
                     mm.Body = body;
                     mm.IsBodyHtml = true;
-                    SmtpClient smtp = new SmtpClient();
+                    using SmtpClient smtp = new SmtpClient();
                     smtp.Host = Environment.GetEnvironmentVariable("SMTP_HOST") ?? "smtp.gmail.com";
                     smtp.EnableSsl = true;
                     // The sender password is decrypted only at the point of use. It is held in
@@ -348,26 +351,27 @@ namespace ADPassChangeEmail
         /// <returns></returns>
         static DirectoryEntry GetDirectoryEntryByUserName(string userName)
         {
-            DirectoryEntry dEntry = GetDirectoryObject(GetDomain());
-            DirectorySearcher dSearcher = new DirectorySearcher(dEntry)
+            using DirectoryEntry dEntry = GetDirectoryObject(GetDomain());
+            using DirectorySearcher dSearcher = new DirectorySearcher(dEntry)
             {
                 SearchRoot = dEntry,
                 Filter = "(&(objectCategory=user)(sAMAccountName=" + EscapeLdapFilterValue(userName) + "))"
             };
             SearchResult results = dSearcher.FindOne();
+            DirectoryEntry uEntry = (results != null) ? results.GetDirectoryEntry() : null;
             // Reads mail and DisplayName while searching so that SendEmail can use DisplayName
             // later.
-            if (results.GetDirectoryEntry().Properties["mail"].Value != null)
+            if (uEntry != null && uEntry.Properties["mail"].Value != null)
             {
-                Email = results.GetDirectoryEntry().Properties["mail"].Value.ToString();
+                Email = uEntry.Properties["mail"].Value.ToString();
 
             }
             Console.WriteLine(Email);
-            if (results.GetDirectoryEntry().Properties["DisplayName"].Value != null)
+            if (uEntry != null && uEntry.Properties["DisplayName"].Value != null)
             {
-                DisplayName = results.GetDirectoryEntry().Properties["DisplayName"].Value.ToString();
+                DisplayName = uEntry.Properties["DisplayName"].Value.ToString();
             }
-            return (results != null) ? results.GetDirectoryEntry() : null;
+            return uEntry;
         }
         /// <summary>
         /// Escapes the special characters of an LDAP search filter value

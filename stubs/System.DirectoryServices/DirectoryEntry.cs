@@ -10,7 +10,7 @@ namespace System.DirectoryServices
         Secure = 1
     }
 
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         internal readonly string Server, Dn, Username, Password;
         internal string File;
@@ -54,6 +54,11 @@ namespace System.DirectoryServices
         public void Close()
         {
             File = null;
+        }
+
+        public void Dispose()
+        {
+            Close();
         }
 
         public class PropertyCollection

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace System.DirectoryServices
 {
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         public DirectorySearcher(DirectoryEntry searchRoot)
         {
@@ -39,6 +39,10 @@ namespace System.DirectoryServices
                     return new SearchResult(SearchRoot, entry["dn"]);
             }
             return null;
+        }
+
+        public void Dispose()
+        {
         }
 
         static bool Matches(Dictionary<string, string> entry, string name, string value)
