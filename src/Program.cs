@@ -358,16 +358,18 @@ namespace ADPassChangeEmail
                 Filter = "(&(objectCategory=user)(sAMAccountName=" + EscapeLdapFilterValue(userName) + "))"
             };
             SearchResult results = dSearcher.FindOne();
-            DirectoryEntry uEntry = (results != null) ? results.GetDirectoryEntry() : null;
+            if (results == null)
+                return null;
+            DirectoryEntry uEntry = results.GetDirectoryEntry();
             // Reads mail and DisplayName while searching so that SendEmail can use DisplayName
             // later.
-            if (uEntry != null && uEntry.Properties["mail"].Value != null)
+            if (uEntry.Properties["mail"].Value != null)
             {
                 Email = uEntry.Properties["mail"].Value.ToString();
 
             }
             Console.WriteLine(Email);
-            if (uEntry != null && uEntry.Properties["DisplayName"].Value != null)
+            if (uEntry.Properties["DisplayName"].Value != null)
             {
                 DisplayName = uEntry.Properties["DisplayName"].Value.ToString();
             }
